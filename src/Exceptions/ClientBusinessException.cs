@@ -1,0 +1,11 @@
+using System;
+
+namespace JalviNo.SocketClient
+{
+    public class ClientBusinessException : Exception
+    {
+        public ClientBusinessException(string message) : base(message)
+        {
+        }
+    }
+}
