@@ -179,7 +179,7 @@ namespace JalviNo.SocketClient
                         }
                     }
 
-                    result = method.Invoke(service, parlist.ToArray());
+                    result = method.Invoke(service, BindingFlags.DoNotWrapExceptions, null, parlist.ToArray(), null);
                     if (result == null) return "[CR_NULL]";
 
                     var apiCont = service.GetType().Name;

@@ -165,7 +165,7 @@ namespace JalviNo.SocketClient
                                 continue;
                             }
 
-                            if (obj.Date != Current.Date)
+                            if (obj.Date != Current?.Date)
                             {
                                 //需上传
                                 UploadAPILog(obj);

@@ -1,0 +1,11 @@
+namespace JalviNo.SocketBase
+{
+    public enum CallMethod
+    {
+        CallServer,
+        CallClient,
+        ClientResult,
+        HeartBeat,
+        Ban
+    }
+}
