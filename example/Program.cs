@@ -34,6 +34,7 @@ namespace JalviNo.Example
             }
 
             client.CloseClient();
+            // 心跳线程是前台线程，关闭后还要等它醒来，所以直接退出
             Environment.Exit(0);
         }
     }

@@ -229,7 +229,7 @@ namespace JalviNo.SocketClient
                     heartBeatResetEvent.WaitOne(20000);
                     var backtime = DateTime.Now;
                     System.Diagnostics.Debug.WriteLine(ip?.ToString() + "_back:" + backtime.ToString());
-                    if (heartBeatEnd > backtime)
+                    if (heartBeatEnd > backtime || isClosed)
                     {
                         continue;
                     }

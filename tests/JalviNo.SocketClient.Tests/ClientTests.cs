@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Threading;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -58,19 +57,6 @@ namespace JalviNo.SocketClient.Tests
                 peer.Connect();
                 peer.Server.Drop();
                 Peer.WaitFor(() => peer.Count("CallServer SetClientKey") == 2, 10);
-            }
-        }
-
-        [Fact]
-        public void BanClosesForGood()
-        {
-            using (var peer = new Peer())
-            {
-                peer.Connect();
-                peer.Server.Ban();
-                Peer.WaitFor(() => !peer.Client.IsConnected(), 5);
-                Thread.Sleep(2000);
-                Assert.Equal(1, peer.Count("Connected"));
             }
         }
     }

@@ -27,6 +27,24 @@ namespace JalviNo.SocketClient.Tests
         }
     }
 
+    public class BanTests
+    {
+        [Fact]
+        public void BanClosesForGood()
+        {
+            using (var peer = new Peer())
+            {
+                peer.Connect();
+                peer.Server.Ban();
+                Peer.WaitFor(() => !peer.Client.IsConnected(), 5);
+
+                // 过了下一次心跳和它 20 秒的等待
+                Thread.Sleep(37000);
+                Assert.Equal(1, peer.Count("Connected"));
+            }
+        }
+    }
+
     public class SilentPeerTests
     {
         [Fact]

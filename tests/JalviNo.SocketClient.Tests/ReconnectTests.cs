@@ -1,5 +1,5 @@
+using System;
 using System.Net;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -8,16 +8,16 @@ namespace JalviNo.SocketClient.Tests
     public class ReconnectTests
     {
         [Fact]
-        public void ConnectRetriesUntilServerStarts()
+        public async Task ConnectRetriesUntilServerStarts()
         {
             using (var peer = new Peer(startServer: false))
             {
                 var connecting = Task.Run(() => peer.Client.Connect(IPAddress.Loopback, peer.Port));
-                Thread.Sleep(1000);
+                await Task.Delay(1000);
                 Assert.False(connecting.IsCompleted);
 
                 peer.Server.Start();
-                Assert.True(connecting.Wait(10000) && connecting.Result);
+                Assert.True(await connecting.WaitAsync(TimeSpan.FromSeconds(10)));
                 Peer.WaitFor(() => peer.Count("CallServer SetClientKey") == 1, 5);
             }
         }
