@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Net;
 using System.Threading.Tasks;
 using Xunit;
@@ -12,12 +13,14 @@ namespace JalviNo.SocketClient.Tests
         {
             using (var peer = new Peer(startServer: false))
             {
+                var watch = Stopwatch.StartNew();
                 var connecting = Task.Run(() => peer.Client.Connect(IPAddress.Loopback, peer.Port));
                 await Task.Delay(1000);
                 Assert.False(connecting.IsCompleted);
 
                 peer.Server.Start();
                 Assert.True(await connecting.WaitAsync(TimeSpan.FromSeconds(10)));
+                Assert.True(watch.Elapsed.TotalSeconds >= 5);
                 Peer.WaitFor(() => peer.Count("CallServer SetClientKey") == 1, 5);
             }
         }
