@@ -112,6 +112,7 @@ namespace JalviNo.SocketClient
 
         public bool Connect(IPAddress ip, int port, int waitsecond = 0)
         {
+        retry:
             if (waitsecond > 0)
             {
                 Thread.Sleep(waitsecond * 1000);
@@ -176,7 +177,7 @@ namespace JalviNo.SocketClient
             if (result)
             {
                 isClosed = false;
-                if (heartBeatThread == null)
+                if (heartBeatThread == null || !heartBeatThread.IsAlive)
                 {
                     heartBeatThread = new Thread(RollHeartBeat);
                     heartBeatThread.Start();
@@ -206,7 +207,7 @@ namespace JalviNo.SocketClient
 
                 SocketLogger.Info("Socket客户端" + waitsecond.ToString() + "秒后执行连接重试 ");
                 
-                return Connect(ip, port, waitsecond);
+                goto retry;
             }
 
 

@@ -30,7 +30,7 @@ namespace JalviNo.SocketClient.Tests
     public class BanTests
     {
         [Fact]
-        public void BanClosesForGood()
+        public void BanClosesForGoodUntilConnectedAgain()
         {
             using (var peer = new Peer())
             {
@@ -41,6 +41,10 @@ namespace JalviNo.SocketClient.Tests
                 // 过了下一次心跳和它 20 秒的等待
                 Thread.Sleep(37000);
                 Assert.Equal(1, peer.Count("Connected"));
+
+                // 再次连接后心跳照常
+                Assert.True(peer.Client.Connect(IPAddress.Loopback, peer.Port));
+                Peer.WaitFor(() => peer.Count("HeartBeat") == 1, 17);
             }
         }
     }
