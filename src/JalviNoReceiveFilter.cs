@@ -7,7 +7,7 @@ namespace JalviNo.SocketClient
         public CommonPackageInfo Filter(BufferList data, out int rest)
         {
             rest = 0;
-            var stream = (new BufferStream());
+            var stream = new BufferStream();
             stream.Initialize(data);
 
             var total = data.Total;
