@@ -76,8 +76,7 @@ namespace JalviNo.SocketClient
 
         public T GetService<T>()
         {
-            T res = windsor.Resolve<T>();
-            return res;
+            return windsor.Resolve<T>();
         }
 
         public object GetService(string interfaceName)
